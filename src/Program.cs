@@ -153,23 +153,19 @@ namespace KawixCoreWindow {
             startTTY.Arguments = cc.ToString ();
             startTTY.UseShellExecute = false;
 
+            Application.EnableVisualStyles();
+            form = new MainForm();
+
             process = new Process();
             process.StartInfo = startTTY;
             process.EnableRaisingEvents = true;
 
-            process.Start();
-            // The handler is attached after Start, so if the runtime ends first it may never fire;
-            // when it does, the launcher ends with it.
             process.Exited += (sender, e) => Process.GetCurrentProcess ().Kill ();
+            process.Start();
             AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
 
-            process.BeginOutputReadLine();
-            // The handler is attached after reading begins, so the earliest lines may arrive
-            // before anyone listens.
             process.OutputDataReceived += new DataReceivedEventHandler(process_OutputDataReceived);
-
-            form = new MainForm();
-            Application.EnableVisualStyles();
+            process.BeginOutputReadLine();
             
             Application.Run();
         }
