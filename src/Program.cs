@@ -11,6 +11,7 @@ namespace KawixCoreWindow {
 
         static private MainForm form;
         static private Process process;
+        static private FormClosingEventHandler secureClose;
 
         internal static bool canClose = false;
         internal static bool ignoreonClose = false;
@@ -48,16 +49,17 @@ namespace KawixCoreWindow {
                                 Process.GetCurrentProcess ().Kill ();
                             }
                             else if(parts[0] == "secureclose") {
-                                // Every "secureclose" line adds another handler, so the question
-                                // can be asked more than once. Once "canclose" has been received,
-                                // closing is never asked about.
-                                form.FormClosing += (object sender, FormClosingEventArgs e) => {
+                                // A later "secureclose" line replaces the earlier question. Once
+                                // "canclose" has been received, closing is never asked about.
+                                form.FormClosing -= secureClose;
+                                secureClose = (object sender, FormClosingEventArgs e) => {
                                     if(canClose) return;
                                     var result = MessageBox.Show(parts[1], parts[2], MessageBoxButtons.YesNo , MessageBoxIcon.Question);
                                     if(result == DialogResult.No){
                                         e.Cancel = true; 
                                     }
                                 };
+                                form.FormClosing += secureClose;
                             }
                             else if(parts[0] == "progress"){
                                 var x = Convert.ToInt32(parts[1]);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -92,5 +93,50 @@ public class LauncherTests : IDisposable {
         Assert.True(line.Wait(10000));
         Assert.Equal("#@closing", line.Result);
         Wait(() => form.IsDisposed);
+    }
+
+    [Fact]
+    public void SecureCloseAsksOnceWithLatestQuestion(){
+        Show();
+        Program.Read("#@secureclose|Close?|First");
+        Program.Read("#@secureclose|Really close?|Second");
+        form.BeginInvoke((MethodInvoker)form.Close);
+        Form question = null;
+        Wait(() => (question = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form)) != null);
+        Assert.Equal("Second", question.Text);
+        question.Invoke((MethodInvoker)delegate { question.DialogResult = DialogResult.No; });
+        Wait(() => Application.OpenForms.Count == 1);
+        Thread.Sleep(500);
+        Assert.Single(Application.OpenForms);
+        Assert.False(form.IsDisposed);
+    }
+
+    [Fact]
+    public void CanCloseClosesWithoutQuestion(){
+        Show();
+        Program.Read("#@secureclose|Close?|Question");
+        Program.Read("#@canclose");
+        form.BeginInvoke((MethodInvoker)form.Close);
+        Wait(() => form.IsDisposed);
+    }
+
+    [Fact]
+    public void FormCloseDoesNotSendClosing(){
+        Show();
+        Program.Read("#@form.close");
+        Wait(() => form.IsDisposed);
+        runtime.StandardInput.Close();
+        Assert.Equal("", runtime.StandardOutput.ReadToEnd());
+    }
+
+    [Fact]
+    public void DetachLeavesRuntimeRunning(){
+        var pidFile = Path.GetTempFileName();
+        Launch("require('fs').writeFileSync('" + pidFile + "', String(process.pid)); " +
+            "console.log('#@detach'); setTimeout(() => {}, 30000)");
+        var runtime = Process.GetProcessById(int.Parse(File.ReadAllText(pidFile)));
+        Thread.Sleep(500);
+        Assert.False(runtime.HasExited);
+        runtime.Kill();
     }
 }
