@@ -30,15 +30,18 @@ namespace KawixCoreWindow {
                             line = line.Substring(2);
                             var parts = line.Split("|".ToCharArray());
                             if(parts[0] == "form" ){
-                                // The form gets its own thread with a message loop; the short
-                                // sleep gives it time to start before the next line touches it.
+                                // The form gets its own thread with a message loop; the next line
+                                // touches it only once its handle exists.
                                 Thread p = new Thread( RunForm );
+                                p.SetApartmentState(ApartmentState.STA);
                                 p.Start();
-                                Thread.Sleep(100);
+                                while(!form.IsHandleCreated) Thread.Sleep(10);
                             }
                             else if(parts[0] == "form.close") {
                                 ignoreonClose = true;
-                                form.Close();
+                                form.Invoke((MethodInvoker)delegate {
+                                    form.Close();
+                                });
                             }
                             else if(parts[0] == "canclose") {
                                 canClose = true;
@@ -72,7 +75,7 @@ namespace KawixCoreWindow {
                             else if(parts[0] == "log"){
                                 var log = parts[1];
                                 form.Invoke((MethodInvoker)delegate {
-                                    form.textBox1.AppendText( log + "\n" );
+                                    form.textBox1.AppendText( log + Environment.NewLine );
                                 });
                             }
                         }
