@@ -140,7 +140,7 @@ namespace KawixCoreWindow {
             ProcessStartInfo startTTY = null;
 
             startTTY = new ProcessStartInfo();
-            startTTY.EnvironmentVariables["ELECTRON_AS_NODE"] = "1";
+            startTTY.EnvironmentVariables["ELECTRON_RUN_AS_NODE"] = "1";
             startTTY.EnvironmentVariables["WINDOWS_GUI"] = "1";
             startTTY.RedirectStandardOutput = true;
             startTTY.RedirectStandardError = false;

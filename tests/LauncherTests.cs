@@ -57,7 +57,7 @@ public class LauncherTests : IDisposable {
     public void StartsRuntimeWithArgumentsAndEndsWithIt(){
         var output = Path.GetTempFileName();
         Launch("require('fs').writeFileSync('" + output + "', JSON.stringify([process.argv.slice(2), " +
-            "process.env.ELECTRON_AS_NODE, process.env.WINDOWS_GUI]))",
+            "process.env.ELECTRON_RUN_AS_NODE, process.env.WINDOWS_GUI]))",
             "'a b'", "'say \"hi\"'", "'c:\\'");
         Assert.Equal("[[\"a b\",\"say \\\"hi\\\"\",\"c:\\\\\"],\"1\",\"1\"]", File.ReadAllText(output));
     }
