@@ -28,7 +28,7 @@ namespace KawixCoreWindow {
                     if(line != null){
                         if( line.StartsWith("#@")){
                             line = line.Substring(2);
-                            var parts = line.Split("|".ToCharArray());
+                            var parts = line.Split('|');
                             if(parts[0] == "form" ){
                                 // The form gets its own thread with a message loop; the next line
                                 // touches it only once its handle exists.
@@ -137,9 +137,7 @@ namespace KawixCoreWindow {
             dir = dir.Substring(0, dir.Length - 1);
 
             // procesar argumentos
-            ProcessStartInfo startTTY = null;
-
-            startTTY = new ProcessStartInfo();
+            ProcessStartInfo startTTY = new ProcessStartInfo();
             startTTY.EnvironmentVariables["ELECTRON_RUN_AS_NODE"] = "1";
             startTTY.EnvironmentVariables["WINDOWS_GUI"] = "1";
             startTTY.RedirectStandardOutput = true;
