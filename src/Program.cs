@@ -32,9 +32,9 @@ namespace KawixCoreWindow {
                             if(parts[0] == "form" ){
                                 // The form gets its own thread with a message loop; the next line
                                 // touches it only once its handle exists.
-                                Thread p = new Thread( RunForm );
-                                p.SetApartmentState(ApartmentState.STA);
-                                p.Start();
+                                Thread formThread = new Thread( RunForm );
+                                formThread.SetApartmentState(ApartmentState.STA);
+                                formThread.Start();
                                 while(!form.IsHandleCreated) Thread.Sleep(10);
                             }
                             else if(parts[0] == "form.close") {
@@ -65,11 +65,11 @@ namespace KawixCoreWindow {
                                 form.FormClosing += secureClose;
                             }
                             else if(parts[0] == "progress"){
-                                var x = Convert.ToInt32(parts[1]);
+                                var progress = Convert.ToInt32(parts[1]);
                                 // Controls must be changed on the form's thread. Invoke throws if
                                 // the form has no handle yet, and that error is swallowed too.
                                 form.Invoke((MethodInvoker)delegate {
-                                    form.progressBar1.Value = x;
+                                    form.progressBar1.Value = progress;
                                 });
                             }
                             else if(parts[0] == "log"){
@@ -131,10 +131,10 @@ namespace KawixCoreWindow {
             var fi = new FileInfo(location);
             var di = fi.Directory.FullName;
             var fileName = Path.GetFileNameWithoutExtension(fi.Name);
-            var dir = di + "\\" + fileName;
+            var runtimePath = di + "\\" + fileName;
             // Drops the last character of the launcher's own name, so "appw.exe" starts "app.exe"
             // in the same folder.
-            dir = dir.Substring(0, dir.Length - 1);
+            runtimePath = runtimePath.Substring(0, runtimePath.Length - 1);
 
             // procesar argumentos
             ProcessStartInfo startTTY = new ProcessStartInfo();
@@ -145,15 +145,15 @@ namespace KawixCoreWindow {
             startTTY.RedirectStandardInput = true;
             startTTY.WindowStyle = ProcessWindowStyle.Hidden;
             startTTY.CreateNoWindow = true;
-            startTTY.FileName = dir + ".exe";
+            startTTY.FileName = runtimePath + ".exe";
             startTTY.StandardOutputEncoding = Encoding.UTF8;
 
-            StringBuilder cc = new StringBuilder();
+            StringBuilder arguments = new StringBuilder();
             for(var i = 0 ; i < args.Length ; i++ ){
-                cc.Append (QuoteArgument(args[i]) + " ");
+                arguments.Append (QuoteArgument(args[i]) + " ");
             }
 
-            startTTY.Arguments = cc.ToString ();
+            startTTY.Arguments = arguments.ToString ();
             startTTY.UseShellExecute = false;
 
             Application.EnableVisualStyles();
